@@ -374,9 +374,7 @@ namespace SC.Tools.CollectServerLog
         {
             using (StreamWriter sw = new StreamWriter(path, true, Encoding.UTF8))
             {
-                // The line goes to WriteLine(string) unformatted, so braces are written doubled:
-                // "{x}" is stored as "{{x}}".
-                sw.WriteLine(str.Replace("{", "{{").Replace("}", "}}"));
+                sw.WriteLine(str);
             }
         }
 
