@@ -56,7 +56,7 @@ namespace SC.Tools.CollectServerLog
             if (IsDisposed)
                 return;
 
-            if (progressBar1.InvokeRequired)
+            if (InvokeRequired)
             {
                 SetValueCallback d = UpdateProcess;
                 Invoke(d, new object[] { pos });
@@ -83,7 +83,7 @@ namespace SC.Tools.CollectServerLog
             if (IsDisposed)
                 return;
 
-            if (progressBar1.InvokeRequired)
+            if (InvokeRequired)
             {
                 SetTitleCallback d = UpdateInfo;
                 Invoke(d, new object[] { infoMessage });
