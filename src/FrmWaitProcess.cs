@@ -119,7 +119,7 @@ namespace SC.Tools.CollectServerLog
                 if (Directory.GetDirectories(_serverLogPath, "Logs").Length > 0)
                     _serverLogPath = Path.Combine(_serverLogPath, "Logs");
                 else
-                    _serverLogPath = Path.Combine(_serverLogPath, @"...\...\SC.Server.WindowsService\bin\Debug\Logs");
+                    _serverLogPath = Path.Combine(_serverLogPath, @"..\..\..\SC.Server.WindowsService\bin\Debug\Logs");
 
                 string consoleLogPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), string.Format("Draberia\\{0}\\Logs\\", "Draberia Management Console"));
 

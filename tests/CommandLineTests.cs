@@ -22,17 +22,8 @@ namespace SC.Tools.CollectServerLog.Tests
                 File.WriteAllText(oldLog, "Error\tan older error\n");
                 File.SetLastWriteTimeUtc(oldLog, DateTime.UtcNow.AddHours(-1 - i));
             }
-            string target = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-
-            ProcessStartInfo start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", Path.Combine(exeDir, "CollectServerLog.exe"), target)) { UseShellExecute = false };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["XDG_DATA_HOME"] = exeDir;
-            Process process = Process.Start(start);
-            Assert.True(process.WaitForExit(60000));
-            Assert.Equal(0, process.ExitCode);
-
-            string zipPath = Directory.GetFiles(target, "PELMEZA_Diagnosis_Info_*.zip").Single();
-            using (ZipArchive zip = ZipFile.OpenRead(zipPath))
+            string target = Collect(exeDir);
+            using (ZipArchive zip = ZipFile.OpenRead(Directory.GetFiles(target, "PELMEZA_Diagnosis_Info_*.zip").Single()))
             {
                 string[] names = zip.Entries.Select(e => e.FullName).ToArray();
                 Assert.Contains("ConsoleLogs/Console.log", names);
@@ -54,6 +45,36 @@ namespace SC.Tools.CollectServerLog.Tests
                                 "   at SC.Server.Service.Start()" + Environment.NewLine, summary);
             }
             Directory.Delete(target, true);
+        }
+
+        [Fact]
+        public void CollectsServerLogsFromTheServiceBuildFolderWhenNoLogsFolderIsBesideTheExe()
+        {
+            string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string exeDir = Directory.CreateDirectory(Path.Combine(root, "CollectServerLog", "bin", "Debug")).FullName;
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll").Concat(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "CollectServerLog.exe*")))
+                File.Copy(file, Path.Combine(exeDir, Path.GetFileName(file)));
+            string serviceLogs = Directory.CreateDirectory(Path.Combine(root, "SC.Server.WindowsService", "bin", "Debug", "Logs")).FullName;
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "Server.log"), Path.Combine(serviceLogs, "Server.log"));
+
+            string target = Collect(exeDir);
+            using (ZipArchive zip = ZipFile.OpenRead(Directory.GetFiles(target, "PELMEZA_Diagnosis_Info_*.zip").Single()))
+                Assert.Contains("ServerLogs/Server.log", zip.Entries.Select(e => e.FullName));
+            Directory.Delete(target, true);
+            Directory.Delete(root, true);
+        }
+
+        // Runs the command-line start of the exe in exeDir and returns the folder it wrote the zip to.
+        private static string Collect(string exeDir)
+        {
+            string target = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            ProcessStartInfo start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", Path.Combine(exeDir, "CollectServerLog.exe"), target)) { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["XDG_DATA_HOME"] = AppDomain.CurrentDomain.BaseDirectory;
+            Process process = Process.Start(start);
+            Assert.True(process.WaitForExit(60000));
+            Assert.Equal(0, process.ExitCode);
+            return target;
         }
     }
 }
