@@ -282,10 +282,7 @@ namespace SC.Tools.CollectServerLog
             if (Directory.Exists(dirPath))
             {
                 foreach (string file in Directory.EnumerateFiles(dirPath))
-                {
-                    FileInfo fi = new FileInfo(file);
-                    filesList.Add(fi);
-                }
+                    filesList.Add(new FileInfo(file));
                 filesList.Sort((one, two) => two.LastWriteTimeUtc.CompareTo(one.LastWriteTimeUtc));
             }
 
@@ -308,7 +305,7 @@ namespace SC.Tools.CollectServerLog
         /// </summary>
         private void WriteServerSystemInfo(string newstServerLogPath)
         {
-            ClientEnviromentInfo enviromentInfo = ClientEnviromentInfo.GetEnviromentInfo(false); ;
+            ClientEnviromentInfo enviromentInfo = ClientEnviromentInfo.GetEnviromentInfo(false);
             string sysInfoPath = Path.Combine(_tempDir, SYS_INFO_FILE);
             //write server system info
             WriteFile(sysInfoPath, "Server Systeminfo:");

@@ -40,12 +40,12 @@ namespace SC.Tools.CollectServerLog
                 {
                     var form = new FrmWaitProcess(commandLineArgs[1], serverLogName);
                     form.CollectServerLog();
-                    Environment.Exit((int)0);
+                    Environment.Exit(0);
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error in launching automated collect server log process. Error: {0}", ex.ToString());
-                    Environment.Exit((int)1);
+                    Environment.Exit(1);
                 }
             }
             else
