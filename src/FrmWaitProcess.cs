@@ -30,7 +30,7 @@ namespace SC.Tools.CollectServerLog
         private const string SYS_INFO_FILE = "ServerSystemInfo.txt";
         private string _tempDir = string.Empty;
         private string _serverLogPath = string.Empty;
-        private readonly string _zipFilePath;
+        private readonly string _saveDir;
         private readonly string _serverLogName;
         private Thread _thread;
         private IContainer components;
@@ -43,7 +43,7 @@ namespace SC.Tools.CollectServerLog
             InitializeComponent();
             Control.CheckForIllegalCrossThreadCalls = false;
 
-            _zipFilePath = path;
+            _saveDir = path;
             _serverLogName = serverLog;
         }
 
@@ -111,7 +111,7 @@ namespace SC.Tools.CollectServerLog
             {
                 long processedLength = 0;
                 string tempDir = System.IO.Path.GetTempPath();
-                string tempZipFile = System.IO.Path.Combine(_zipFilePath, _serverLogName);
+                string zipFilePath = System.IO.Path.Combine(_saveDir, _serverLogName);
 
                 //get server log directory
                 FileInfo serverExe = new FileInfo(Assembly.GetExecutingAssembly().Location);
@@ -179,8 +179,8 @@ namespace SC.Tools.CollectServerLog
 
                 // File.Move below throws if the destination already exists, so an earlier zip with
                 // the same name is removed first.
-                if (File.Exists(tempZipFile))
-                    File.Delete(tempZipFile);
+                if (File.Exists(zipFilePath))
+                    File.Delete(zipFilePath);
                 // Empty log folders are removed so they do not appear in the zip.
                 if (Utility.GetDirectoryLength(consoleLogTempDir) == 0)
                     Directory.Delete(consoleLogTempDir, true);
@@ -205,7 +205,7 @@ namespace SC.Tools.CollectServerLog
                     }
 
                     // finally move it to the final destination
-                    File.Move(tempOutputFile, tempZipFile);
+                    File.Move(tempOutputFile, zipFilePath);
                 }
                 finally
                 {
@@ -381,7 +381,7 @@ namespace SC.Tools.CollectServerLog
         /// </summary>
         private void FrmWaitProcess_Load(object sender, EventArgs e)
         {
-            if (!Directory.Exists(_zipFilePath))
+            if (!Directory.Exists(_saveDir))
             {
                 MessageBox.Show(this, GlobalStrings.CannotFindPath_Message, "Draberia Management Server", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 DialogResult = DialogResult.Cancel;
